@@ -1174,7 +1174,7 @@ namespace HotbarMod
                                 if (lastClickedItem == item && clickTime - lastClickTime < DoubleClickTime)
                                 {
                                     // 双击直接取回到玩家手里
-                                    storageManager.RetrieveItem(currentPawn, item, equipOrConsume: true);
+                                    storageManager.RetrieveItem(currentPawn, item, useOrEquip: true);
                                     // Clearing the record makes a third press count as a new first
                                     // click, and keeps a drag from starting on the retrieved item.
                                     lastClickedItem = null;
