@@ -25,6 +25,8 @@ namespace Verse
     public enum ThingCategory { Item, Pawn, Building }
 
     public class IngestibleProperties { public float nutrition; }
+    public class GraphicData { public string texPath; public string graphicClass; }
+    public class ApparelProperties { public List<string> bodyPartGroups; public List<string> layers; }
 
     public class ThingDef : Def
     {
@@ -34,9 +36,11 @@ namespace Verse
         public int stackLimit = 1;
         public string equipmentType;
         public IngestibleProperties ingestible;
+        public ApparelProperties apparel;
+        public GraphicData graphicData;
         public Dictionary<string, float> statBases = new Dictionary<string, float>();
         public List<CompProperties> comps = new List<CompProperties>();
-        public bool IsApparel => typeof(Apparel).IsAssignableFrom(thingClass);
+        public bool IsApparel => apparel != null;
         public bool IsWeapon => equipmentType == "Primary";
         public bool IsIngestible => ingestible != null;
         public bool EverStorable(bool willMinifyIfPossible) => category == ThingCategory.Item;
@@ -431,5 +435,21 @@ namespace Verse.Sound
         /// <summary>There is no audio device; a played sound is only recorded.</summary>
         public static readonly List<string> played = new List<string>();
         public static void PlayOneShotOnCamera(this SoundDef soundDef) { played.Add(soundDef?.defName); }
+    }
+}
+
+namespace Verse
+{
+    public static class PawnGenerator
+    {
+        /// <summary>A human with empty trackers; the game's own Human def is made on first use.</summary>
+        public static Pawn GeneratePawn(bool colonist)
+        {
+            ThingDef human = DefDatabase<ThingDef>.GetNamedSilentFail("Human")
+                ?? DefDatabase<ThingDef>.Add(new ThingDef { defName = "Human", label = "colonist", thingClass = typeof(Pawn), category = ThingCategory.Pawn, statBases = { ["Mass"] = 60f } });
+            var pawn = (Pawn)ThingMaker.MakeThing(human);
+            pawn.IsColonistPlayerControlled = colonist;
+            return pawn;
+        }
     }
 }
