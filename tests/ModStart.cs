@@ -1,0 +1,73 @@
+// Starts the mod as the example does: loads the mod folder once (defs, strings, textures, the
+// assembly, the static constructors with their Harmony patches), then a new game per test with a
+// spawned colonist and a clean screen, messages and preferences file.
+using System;
+using System.IO;
+using System.Linq;
+using HotbarMod;
+using RimWorld;
+using UnityEngine;
+using Verse;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public static class ModStart
+{
+    public static readonly string Root = FindRoot();
+    public static ThingDef Steel, Rifle, Knife, Shirt, Meal;
+
+    static ModStart()
+    {
+        LoadedModManager.LoadMod(Root);
+        LoadedModManager.CallAllStaticConstructors();
+        Steel = Item("Steel", 0.5f, 75);
+        Rifle = Item("Rifle", 3f, 1, d => { d.equipmentType = "Primary"; d.comps.Add(new CompProperties { compClass = typeof(CompQuality) }); });
+        Knife = Item("Knife", 1f, 1, d => d.equipmentType = "Primary");
+        Shirt = Item("Shirt", 0.3f, 1, d => { d.thingClass = typeof(Apparel); d.apparel = new ApparelProperties(); });
+        Meal = Item("Meal", 0.4f, 10, d => { d.ingestible = new IngestibleProperties(); d.comps.Add(new CompProperties_Rottable { daysToRotStart = 4f }); });
+    }
+
+    private static string FindRoot()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "About", "About.xml"))) dir = Path.GetDirectoryName(dir.TrimEnd('/', '\\'));
+        return dir;
+    }
+
+    private static ThingDef Item(string name, float mass, int stackLimit, Action<ThingDef> more = null)
+    {
+        var def = new ThingDef { defName = name, label = name.ToLower(), stackLimit = stackLimit };
+        def.statBases["Mass"] = mass;
+        more?.Invoke(def);
+        return DefDatabase<ThingDef>.Add(def);
+    }
+
+    public static Game Game;
+    public static Pawn Colonist;
+    public static PortableStorageManager Manager => Game.World.GetComponent<PortableStorageManager>();
+
+    /// <summary>A new game with one spawned colonist at (10, 0, 10) and nothing left over from the last test.</summary>
+    public static Pawn NewGame()
+    {
+        Messages.history.Clear();
+        Log.errors.Clear();
+        foreach (Window w in Find.WindowStack.windows.ToList()) Find.WindowStack.TryRemove(w, false);
+        PlayerPrefs.path = Path.Combine(Path.GetTempPath(), "HotbarModTests", Guid.NewGuid() + ".txt");
+        Game = Game.StartNewGame();
+        Colonist = PawnGenerator.GeneratePawn(true);
+        GenSpawn.Spawn(Colonist, new IntVec3(10, 0, 10), Game.Maps[0]);
+        return Colonist;
+    }
+
+    public static Thing Make(ThingDef def, int count = 1)
+    {
+        Thing t = ThingMaker.MakeThing(def);
+        t.stackCount = count;
+        return t;
+    }
+
+    public static Thing SpawnAt(ThingDef def, int count, int x, int z) => GenSpawn.Spawn(Make(def, count), new IntVec3(x, 0, z), Game.Maps[0]);
+
+    public static Apparel Bag(string type) => (Apparel)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("PortableBag_" + type));
+}
