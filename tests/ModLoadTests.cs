@@ -18,7 +18,7 @@ public class ModLoadTests
     [Fact]
     public void LoadingTheModFolder_GivesDefsStringsTexturesAndPatches()
     {
-        string root = ModStart.Root;
+        string root = ModStart.ModFolder;
         foreach (string type in BagTypes)
         {
             Thing bag = ModStart.Bag(type);

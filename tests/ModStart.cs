@@ -14,12 +14,12 @@ using Xunit;
 
 public static class ModStart
 {
-    public static readonly string Root = FindRoot();
+    public static readonly string ModFolder = FindRoot();
     public static ThingDef Steel, Rifle, Knife, Shirt, Meal;
 
     static ModStart()
     {
-        LoadedModManager.LoadMod(Root);
+        LoadedModManager.LoadMod(ModFolder);
         LoadedModManager.CallAllStaticConstructors();
         Steel = Item("Steel", 0.5f, 75);
         Rifle = Item("Rifle", 3f, 1, d => { d.equipmentType = "Primary"; d.comps.Add(new CompProperties { compClass = typeof(CompQuality) }); });
@@ -68,6 +68,20 @@ public static class ModStart
     }
 
     public static Thing SpawnAt(ThingDef def, int count, int x, int z) => GenSpawn.Spawn(Make(def, count), new IntVec3(x, 0, z), Game.Maps[0]);
+
+    /// <summary>A press and release at a screen point (top-left origin) in one frame, as the game hands them to the windows.</summary>
+    public static void Click(Vector2 at, int button = 0, int clickCount = 1)
+    {
+        MoveMouse(at);
+        Root.Frame(new Event { type = EventType.MouseDown, button = button, clickCount = clickCount, mousePosition = at },
+                   new Event { type = EventType.MouseUp, button = button, clickCount = clickCount, mousePosition = at });
+    }
+
+    public static void ClickIn(Window window, float x, float y) => Click(window.windowRect.position + new Vector2(x, y));
+
+    public static void MoveMouse(Vector2 at) => Input.mousePosition = new Vector3(at.x, Screen.height - at.y, 0f);
+
+    public static void Ticks(Pawn pawn, int count) { for (int i = 0; i < count; i++) pawn.jobs.JobTrackerTick(); }
 
     public static Apparel Bag(string type) => (Apparel)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("PortableBag_" + type));
 }

@@ -19,7 +19,7 @@ public class WearTests
         pawn.apparel.Wear(surgical);
         PawnBag bag = Manager.GetBag(pawn);
         Assert.Equal(("Surgical", 10, 25f), (bag.bagType, bag.maxSlots, bag.maxCapacity));
-        Assert.Single(pawn.health.hediffSet.hediffs.Where(h => h.def == Anxiety));
+        Assert.Single(pawn.health.hediffSet.hediffs, h => h.def == Anxiety);
 
         Thing steel = SpawnAt(Steel, 10, 12, 12);
         Manager.StoreItem(pawn, steel);

@@ -58,7 +58,7 @@ namespace Verse
 
     public class WindowStack
     {
-        /// <summary>Open windows, bottom first.</summary>
+        /// <summary>Open windows, bottom first: by layer, then in the order they opened.</summary>
         public readonly List<Window> windows = new List<Window>();
 
         public void Add(Window window)
@@ -67,7 +67,7 @@ namespace Verse
                 foreach (Window w in windows.Where(w => w.GetType() == window.GetType()).ToList()) TryRemove(w, false);
             Vector2 size = window.InitialSize;
             window.windowRect = new Rect((UI.screenWidth - size.x) / 2f, (UI.screenHeight - size.y) / 2f, size.x, size.y);
-            windows.Add(window);
+            windows.Insert(windows.FindLastIndex(w => w.layer <= window.layer) + 1, window);
             window.PostOpen();
         }
 
