@@ -12,27 +12,21 @@ namespace RimWorld
 {
     public class Apparel : ThingWithComps
     {
-        public Pawn Wearer;
-
-        /// <summary>The comps hear of the destruction while the bag is still worn; then it comes off.</summary>
-        public override void Destroy(DestroyMode mode = DestroyMode.Vanish)
-        {
-            Pawn wearer = Wearer;
-            base.Destroy(mode);
-            wearer?.apparel.Remove(this);
-        }
+        public Pawn Wearer => (holdingOwner?.Owner as Pawn_ApparelTracker)?.pawn;
     }
 
+    /// <summary>Worn apparel sits in a ThingOwner of the tracker; taking it out of that holder, by any path, takes it off.</summary>
     public class Pawn_ApparelTracker
     {
         public Pawn pawn;
-        public List<Apparel> WornApparel = new List<Apparel>();
-        public Pawn_ApparelTracker(Pawn pawn) { this.pawn = pawn; }
+        public ThingOwner<Apparel> wornApparel;
+        public List<Apparel> WornApparel => wornApparel.ToList();
+        public Pawn_ApparelTracker(Pawn pawn) { this.pawn = pawn; wornApparel = new ThingOwner<Apparel>(this); }
 
-        public void Remove(Apparel ap)
+        public void Remove(Apparel ap) { wornApparel.Remove(ap); }
+
+        public void Notify_ApparelRemoved(Apparel ap)
         {
-            if (!WornApparel.Remove(ap)) return;
-            ap.Wearer = null;
             foreach (ThingComp comp in ap.comps.ToList()) comp.Notify_Unequipped(pawn);
         }
 
@@ -40,8 +34,7 @@ namespace RimWorld
         {
             if (newApparel.Spawned) newApparel.DeSpawn(DestroyMode.Vanish);
             newApparel.holdingOwner?.Remove(newApparel);
-            WornApparel.Add(newApparel);
-            newApparel.Wearer = pawn;
+            wornApparel.TryAdd(newApparel, false);
             foreach (ThingComp comp in newApparel.comps.ToList()) comp.Notify_Equipped(pawn);
         }
     }

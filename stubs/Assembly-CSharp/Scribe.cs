@@ -114,8 +114,8 @@ namespace Verse
             if (t is Pawn p)
             {
                 p.IsColonistPlayerControlled = (bool)el.Element("colonist");
-                foreach (XElement a in el.Element("apparel").Elements()) { var ap = (Apparel)ReadThing(a); p.apparel.WornApparel.Add(ap); ap.Wearer = p; }
-                foreach (XElement a in el.Element("equipment").Elements()) p.equipment.AllEquipmentListForReading.Add((ThingWithComps)ReadThing(a));
+                foreach (XElement a in el.Element("apparel").Elements()) p.apparel.wornApparel.TryAdd(ReadThing(a), false);
+                foreach (XElement a in el.Element("equipment").Elements()) p.equipment.equipment.TryAdd(ReadThing(a), false);
                 foreach (XElement a in el.Element("inventory").Elements()) p.inventory.innerContainer.TryAdd(ReadThing(a), false);
             }
             loadedThings[t.ThingID] = t;

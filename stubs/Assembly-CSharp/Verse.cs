@@ -93,8 +93,8 @@ namespace Verse
         public virtual string LabelCap => string.IsNullOrEmpty(Label) ? Label : char.ToUpper(Label[0]) + Label.Substring(1);
 
         /// <summary>The map this thing is on, or that of the pawn holding it.</summary>
-        public Map MapHeld => Spawned ? Map : (holdingOwner?.Owner as Pawn)?.MapHeld;
-        public IntVec3 PositionHeld => Spawned ? Position : (holdingOwner?.Owner as Pawn)?.PositionHeld ?? IntVec3.Invalid;
+        public Map MapHeld => Spawned ? Map : holdingOwner?.OwnerPawn?.MapHeld;
+        public IntVec3 PositionHeld => Spawned ? Position : holdingOwner?.OwnerPawn?.PositionHeld ?? IntVec3.Invalid;
 
         public virtual void PostMake() { HitPoints = MaxHitPoints; }
 
@@ -133,9 +133,10 @@ namespace Verse
             if (Destroyed) return;
             Map map = MapHeld;
             if (Spawned) DeSpawn(mode);
-            holdingOwner?.Remove(this);
             Destroyed = true;
+            // The comps hear of it while the thing is still held (a worn bag still worn); then it leaves its holder.
             PostDestroy(mode, map);
+            holdingOwner?.Remove(this);
         }
 
         protected virtual void PostDestroy(DestroyMode mode, Map previousMap) { }
@@ -228,13 +229,15 @@ namespace Verse
     public class Pawn_EquipmentTracker
     {
         public Pawn pawn;
-        public List<ThingWithComps> AllEquipmentListForReading = new List<ThingWithComps>();
-        public Pawn_EquipmentTracker(Pawn pawn) { this.pawn = pawn; }
+        public ThingOwner<ThingWithComps> equipment;
+        public Pawn_EquipmentTracker(Pawn pawn) { this.pawn = pawn; equipment = new ThingOwner<ThingWithComps>(this); }
+        public List<ThingWithComps> AllEquipmentListForReading => equipment.ToList();
         public ThingWithComps Primary => AllEquipmentListForReading.FirstOrDefault();
 
-        public void Remove(ThingWithComps eq)
+        public void Remove(ThingWithComps eq) { equipment.Remove(eq); }
+
+        public void Notify_EquipmentRemoved(ThingWithComps eq)
         {
-            if (!AllEquipmentListForReading.Remove(eq)) return;
             foreach (ThingComp comp in eq.comps) comp.Notify_Unequipped(pawn);
         }
 
@@ -242,7 +245,7 @@ namespace Verse
         {
             if (newEq.Spawned) newEq.DeSpawn(DestroyMode.Vanish);
             newEq.holdingOwner?.Remove(newEq);
-            AllEquipmentListForReading.Add(newEq);
+            equipment.TryAdd(newEq, false);
             foreach (ThingComp comp in newEq.comps) comp.Notify_Equipped(pawn);
         }
     }
@@ -293,10 +296,16 @@ namespace Verse
             return true;
         }
 
+        /// <summary>The pawn whose inventory, apparel or equipment this is.</summary>
+        public Pawn OwnerPawn => Owner as Pawn ?? (Owner as Pawn_ApparelTracker)?.pawn ?? (Owner as Pawn_EquipmentTracker)?.pawn;
+
+        /// <summary>Taking a thing out of a pawn's apparel or equipment takes it off the pawn.</summary>
         public bool Remove(Thing item)
         {
             if (!things.Remove(item)) return false;
             item.holdingOwner = null;
+            (Owner as Pawn_ApparelTracker)?.Notify_ApparelRemoved((Apparel)item);
+            (Owner as Pawn_EquipmentTracker)?.Notify_EquipmentRemoved((ThingWithComps)item);
             return true;
         }
 
