@@ -83,5 +83,41 @@ public static class ModStart
 
     public static void Ticks(Pawn pawn, int count) { for (int i = 0; i < count; i++) pawn.jobs.JobTrackerTick(); }
 
+    public static void Press(Vector2 at, int button = 0)
+    {
+        MoveMouse(at);
+        Root.Frame(new Event { type = EventType.MouseDown, button = button, mousePosition = at });
+    }
+
+    public static void Key(KeyCode key)
+    {
+        Input.keysDown.Add(key);
+        Root.Frame(new Event { type = EventType.KeyDown, keyCode = key });
+    }
+
+    public static PortableStorageWindow BagWindow => Find.WindowStack.WindowOfType<PortableStorageWindow>();
+
+    /// <summary>The screen centre of a bag cell, laid out from the bag's layout as the window lays it out.</summary>
+    public static Vector2 Cell(int index)
+    {
+        PawnBag bag = Manager.GetBag(Colonist);
+        BagLayout l = BagLayoutDef.GetLayout(bag.bagType, Manager.GetArtStyle());
+        Rect w = BagWindow.windowRect;
+        float cellW = (w.width * l.Width - (l.Columns - 1) * l.Padding) / l.Columns;
+        float cellH = (w.height * l.Height - (l.Rows - 1) * l.Padding) / l.Rows;
+        int r = index / l.Columns, c = index % l.Columns;
+        return w.position + new Vector2(w.width * l.StartX + c * (cellW + l.Padding) + cellW / 2f, w.height * l.StartY + r * (cellH + l.Padding) + cellH / 2f);
+    }
+
+    /// <summary>A colonist wearing the bag, selected, with the bag window open after one frame.</summary>
+    public static Pawn WithOpenBag(string type)
+    {
+        Pawn pawn = NewGame();
+        pawn.apparel.Wear(Bag(type));
+        Find.Selector.Select(pawn);
+        Root.Frame();
+        return pawn;
+    }
+
     public static Apparel Bag(string type) => (Apparel)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("PortableBag_" + type));
 }
