@@ -256,10 +256,11 @@ namespace Verse
             return text;
         }
 
-        /// <summary>A press or drag inside the bar sets the value from the mouse's x position.</summary>
+        /// <summary>A press or drag inside the bar sets the value from the mouse's x position; the value is kept within min..max.</summary>
         public static float HorizontalSlider(Rect rect, float value, float min, float max, bool middleAlignment, string label)
         {
             Event e = Event.current;
+            value = Mathf.Clamp(value, min, max);
             if ((e.type == EventType.MouseDown || e.type == EventType.MouseDrag) && e.button == 0 && rect.Contains(e.mousePosition))
             {
                 value = min + (e.mousePosition.x - rect.x) / rect.width * (max - min);
