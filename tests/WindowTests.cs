@@ -47,4 +47,47 @@ public class WindowTests
         Root.Frame();
         Assert.Null(BagWindow);
     }
+
+    private static Vector2 Tool(int k) => BagWindow.windowRect.position + new Vector2(BagWindow.windowRect.width - 136f + 9f + 22f * k, 9f);
+
+    [Fact]
+    public void Toolbar_StyleZoomAndMinimize()
+    {
+        WithOpenBag("Fool");
+        MoveMouse(Tool(0));
+        Root.Frame();
+        Assert.Contains(GUI.drawn, d => d.StartsWith("Tip \"" + "PS_CurrentSimplified".Translate()));
+        Click(Tool(0));
+        Root.Frame();
+        Assert.Contains("PortableStorage_ArtStyle\ts\tRealistic", File.ReadAllLines(PlayerPrefs.path));
+        Assert.Contains(GUI.drawn, d => d.StartsWith("Texture UI/Bags/Bag_Fool ("));
+        Assert.Contains(GUI.drawn, d => d.StartsWith("Tip \"" + "PS_CurrentRealistic".Translate()));
+
+        for (int i = 0; i < 3; i++) Click(Tool(3));
+        Assert.Equal(0.6f, Manager.scale, 3);
+        Assert.Equal(512f * 0.6f, BagWindow.windowRect.width, 2);
+        for (int i = 0; i < 10; i++) Click(Tool(4));
+        Assert.Equal(1.5f, Manager.scale, 3);
+
+        Click(Tool(5));
+        Assert.Equal(70f, BagWindow.windowRect.width);
+        Press(BagWindow.windowRect.center);
+        Assert.Equal(768f, BagWindow.windowRect.width);
+    }
+
+    [Fact]
+    public void DevMode_TypeButtonsAndRedOverlay()
+    {
+        Prefs.DevMode = true;
+        try
+        {
+            Pawn pawn = WithOpenBag("Fool");
+            Assert.Equal(9, GUI.drawn.Count(d => d.StartsWith("BoxSolid") && d.EndsWith("RGBA(1, 0, 0, 0.15)")));
+            Click(BagWindow.windowRect.position + new Vector2(8f + 24f + 10f, 10f));   // "C"
+            Root.Frame();
+            Assert.Equal(12, Manager.GetBag(pawn).maxSlots);
+            Assert.Equal(12, GUI.drawn.Count(d => d.StartsWith("BoxSolid") && d.EndsWith("RGBA(1, 0, 0, 0.15)")));
+        }
+        finally { Prefs.DevMode = false; }
+    }
 }
