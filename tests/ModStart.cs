@@ -95,6 +95,16 @@ public static class ModStart
         Root.Frame(new Event { type = EventType.KeyDown, keyCode = key });
     }
 
+    /// <summary>Types characters into whatever field lies under the point ('\b' deletes one).</summary>
+    public static void Type(Vector2 at, string text)
+    {
+        MoveMouse(at);
+        foreach (char c in text) Root.Frame(new Event { type = EventType.KeyDown, character = c, mousePosition = at });
+    }
+
+    /// <summary>The bag window's toolbar button k: style, watch, layout, zoom out, zoom in, minimize.</summary>
+    public static Vector2 Tool(int k) => BagWindow.windowRect.position + new Vector2(BagWindow.windowRect.width - 136f + 9f + 22f * k, 9f);
+
     public static PortableStorageWindow BagWindow => Find.WindowStack.WindowOfType<PortableStorageWindow>();
 
     /// <summary>The screen centre of a bag cell, laid out from the bag's layout as the window lays it out.</summary>

@@ -48,8 +48,6 @@ public class WindowTests
         Assert.Null(BagWindow);
     }
 
-    private static Vector2 Tool(int k) => BagWindow.windowRect.position + new Vector2(BagWindow.windowRect.width - 136f + 9f + 22f * k, 9f);
-
     [Fact]
     public void Toolbar_StyleZoomAndMinimize()
     {

@@ -36,7 +36,7 @@ namespace Verse
         public virtual void PostClose() { }
         public virtual void WindowUpdate() { }
 
-        /// <summary>Hands the current event to DoWindowContents in window-local coordinates.</summary>
+        /// <summary>Hands the current event to DoWindowContents in window-local coordinates, then draws the close X when asked.</summary>
         public virtual void WindowOnGUI()
         {
             Event e = Event.current;
@@ -44,6 +44,7 @@ namespace Verse
             e.mousePosition = global - windowRect.position;
             Widgets.windowOffset = windowRect.position;
             DoWindowContents(new Rect(0f, 0f, windowRect.width, windowRect.height));
+            if (doCloseX && Widgets.ButtonImage(new Rect(windowRect.width - 22f, 4f, 18f, 18f), TexButton.CloseXSmall, true)) Close();
             Widgets.windowOffset = Vector2.zero;
             e.mousePosition = global;
         }
