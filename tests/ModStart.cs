@@ -19,6 +19,8 @@ public static class ModStart
 
     static ModStart()
     {
+        // A test domain may have another mod installed, loaded first as the game loads mods.
+        if (AppDomain.CurrentDomain.GetData("otherMod") is string otherMod) LoadedModManager.LoadMod(otherMod);
         LoadedModManager.LoadMod(ModFolder);
         LoadedModManager.CallAllStaticConstructors();
         Steel = Item("Steel", 0.5f, 75);
