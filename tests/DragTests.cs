@@ -26,8 +26,6 @@ public class DragTests
 
     private static void Drag(int from, Vector2 to) { Press(Cell(from)); DragTo(to); Release(to); }
 
-    private static bool Shows(string key) => GUI.drawn.Any(d => d.StartsWith("Label \"" + key.Translate() + "\""));
-
     [Fact]
     public void Drag_MovesSwapsAndDiscards()
     {
@@ -40,7 +38,7 @@ public class DragTests
         Assert.Same(knife, BagNow.slots[0]);       // a 3 px wobble is still a click
         DragTo(Cell(4));
         Assert.Null(BagNow.slots[0]);
-        Assert.True(Shows("PS_Move"));
+        Assert.True(Label("PS_Move".Translate()));
         Release(Cell(4));
         Assert.Same(knife, BagNow.slots[4]);
 
@@ -50,7 +48,7 @@ public class DragTests
         Vector2 mapPoint = new Vector2(100f, 980f);   // cell (3, 3): 32 px a cell from the bottom left
         Press(Cell(1));
         DragTo(mapPoint);
-        Assert.True(Shows("PS_Discard"));
+        Assert.True(Label("PS_Discard".Translate()));
         Release(mapPoint);
         Assert.Equal(new IntVec3(3, 0, 3), knife.Position);
         Assert.True(knife.Spawned);

@@ -9,8 +9,6 @@ using static ModStart;
 
 public class DrawTests
 {
-    private static bool Drew(string start, string colour = "") => GUI.drawn.Any(d => d.StartsWith(start) && d.EndsWith(colour));
-    private static bool Label(string text) => Drew("Label \"" + text + "\"");
     private const string PaleBlue = "RGBA(0.5, 0.75, 0.95, 1)", Yellow = "RGBA(0.9, 0.8, 0.2, 1)", Green = "RGBA(0.4, 0.7, 0.3, 1)";
 
     [Fact]

@@ -9,7 +9,6 @@ using static ModStart;
 public class EditorTests
 {
     private readonly Pawn pawn = WithOpenBag("Fool");
-    private static bool Drew(string start) => GUI.drawn.Exists(d => d.StartsWith(start));
     private static BagLayout Saved => BagLayoutDef.GetLayout("Fool", BagArtStyle.Simple);
 
     // The layout editor opens at (750, 300); its rows start at (760, 345).

@@ -45,20 +45,18 @@ public static class ModStart
         return DefDatabase<ThingDef>.Add(def);
     }
 
-    public static Game Game;
     public static Pawn Colonist;
-    public static PortableStorageManager Manager => Game.World.GetComponent<PortableStorageManager>();
+    public static PortableStorageManager Manager => Find.World.GetComponent<PortableStorageManager>();
 
     /// <summary>A new game with one spawned colonist at (10, 0, 10) and nothing left over from the last test.</summary>
     public static Pawn NewGame()
     {
         Messages.history.Clear();
-        Log.errors.Clear();
         foreach (Window w in Find.WindowStack.windows.ToList()) Find.WindowStack.TryRemove(w, false);
         PlayerPrefs.path = Path.Combine(Path.GetTempPath(), "HotbarModTests", Guid.NewGuid() + ".txt");
-        Game = Game.StartNewGame();
+        Game.StartNewGame();
         Colonist = PawnGenerator.GeneratePawn(true);
-        GenSpawn.Spawn(Colonist, new IntVec3(10, 0, 10), Game.Maps[0]);
+        GenSpawn.Spawn(Colonist, new IntVec3(10, 0, 10), Find.CurrentMap);
         return Colonist;
     }
 
@@ -69,14 +67,13 @@ public static class ModStart
         return t;
     }
 
-    public static Thing SpawnAt(ThingDef def, int count, int x, int z) => GenSpawn.Spawn(Make(def, count), new IntVec3(x, 0, z), Game.Maps[0]);
+    public static Thing SpawnAt(ThingDef def, int count, int x, int z) => GenSpawn.Spawn(Make(def, count), new IntVec3(x, 0, z), Find.CurrentMap);
 
-    /// <summary>A press and release at a screen point (top-left origin) in one frame, as the game hands them to the windows.</summary>
-    public static void Click(Vector2 at, int button = 0, int clickCount = 1)
+    /// <summary>A left press and release at a screen point (top-left origin) in one frame, as the game hands them to the windows.</summary>
+    public static void Click(Vector2 at)
     {
         MoveMouse(at);
-        Root.Frame(new Event { type = EventType.MouseDown, button = button, clickCount = clickCount, mousePosition = at },
-                   new Event { type = EventType.MouseUp, button = button, clickCount = clickCount, mousePosition = at });
+        Root.Frame(new Event { type = EventType.MouseDown, mousePosition = at }, new Event { type = EventType.MouseUp, mousePosition = at });
     }
 
     public static void ClickIn(Window window, float x, float y) => Click(window.windowRect.position + new Vector2(x, y));
@@ -106,6 +103,10 @@ public static class ModStart
 
     /// <summary>The bag window's toolbar button k: style, watch, layout, zoom out, zoom in, minimize.</summary>
     public static Vector2 Tool(int k) => BagWindow.windowRect.position + new Vector2(BagWindow.windowRect.width - 136f + 9f + 22f * k, 9f);
+
+    /// <summary>Whether the last repaint drew something starting so (and ending in that colour).</summary>
+    public static bool Drew(string start, string colour = "") => GUI.drawn.Any(d => d.StartsWith(start) && d.EndsWith(colour));
+    public static bool Label(string text) => Drew("Label \"" + text + "\"");
 
     public static PortableStorageWindow BagWindow => Find.WindowStack.WindowOfType<PortableStorageWindow>();
 

@@ -10,10 +10,7 @@ using Verse.AI;
 
 namespace RimWorld
 {
-    public class Apparel : ThingWithComps
-    {
-        public Pawn Wearer => (holdingOwner?.Owner as Pawn_ApparelTracker)?.pawn;
-    }
+    public class Apparel : ThingWithComps { }
 
     /// <summary>Worn apparel sits in a ThingOwner of the tracker; taking it out of that holder, by any path, takes it off.</summary>
     public class Pawn_ApparelTracker
