@@ -239,7 +239,9 @@ namespace Verse
         public static void TextFieldNumeric<T>(Rect rect, ref T val, ref string buffer, float min, float max) where T : struct
         {
             if (buffer == null) buffer = Convert.ToString(val, CultureInfo.InvariantCulture);
-            buffer = TextField(rect, buffer);
+            string typed = TextField(rect, buffer);
+            if (typed == buffer) return;
+            buffer = typed;
             if (float.TryParse(buffer, NumberStyles.Float, CultureInfo.InvariantCulture, out float f))
                 val = (T)Convert.ChangeType(Mathf.Clamp(f, min, max), typeof(T), CultureInfo.InvariantCulture);
         }
