@@ -123,7 +123,7 @@ namespace HotbarMod
             // held in two places.
             if (item.Spawned) item.DeSpawn(DestroyMode.Vanish);
             else if (item.holdingOwner != null) item.holdingOwner.Remove(item);
-            pawn.inventory.innerContainer.TryAdd(item, true);
+            pawn.inventory.innerContainer.TryAdd(item, false);
             bag.slots[slotIndex] = item;
             return true;
         }
@@ -137,7 +137,8 @@ namespace HotbarMod
             int slotIndex = -1;
             for (int i = 0; i < bag.slots.Length; i++) { if (bag.slots[i] == item) { slotIndex = i; break; } }
             if (slotIndex < 0) return false;
-            // The item leaves both the slot and the inventory before any use or equip branch runs.
+            // The item leaves both the slot and the inventory before any use or equip branch runs;
+            // food to be eaten goes back into the inventory, where the Ingest job eats it from.
             bag.slots[slotIndex] = null;
             pawn.inventory?.innerContainer.Remove(item);
 
@@ -154,6 +155,7 @@ namespace HotbarMod
                 if (item.def.IsApparel) { pawn.apparel.Wear((Apparel)item, dropReplacedApparel: true); return true; }
                 if (item.def.IsIngestible)
                 {
+                    pawn.inventory.innerContainer.TryAdd(item, false);
                     Job job = JobMaker.MakeJob(JobDefOf.Ingest, item);
                     pawn.jobs.TryTakeOrderedJob(job, JobTag.NoTag);
                     return true;
@@ -161,7 +163,7 @@ namespace HotbarMod
             }
             // Reached when useOrEquip is false, or when the item is not a weapon, apparel or
             // ingestible; the item goes back into inventory with no slot.
-            pawn.inventory?.innerContainer.TryAdd(item, true);
+            pawn.inventory?.innerContainer.TryAdd(item, false);
             return true;
         }
 
@@ -222,11 +224,12 @@ namespace HotbarMod
                 slotItem.stackCount -= amountToAdd;
                 mergeCount++;
 
-                // A source slot is cleared only once it is emptied; a stack that was only partly
-                // taken keeps its slot.
+                // A source slot is cleared, and its stack destroyed, only once it is emptied; a
+                // stack that was only partly taken keeps its slot.
                 if (slotItem.stackCount <= 0)
                 {
                     bag.slots[i] = null;
+                    slotItem.Destroy();
                 }
             }
 
@@ -272,6 +275,7 @@ namespace HotbarMod
             }
 
             newItem.HitPoints = item.HitPoints;
+            pawn.inventory.innerContainer.TryAdd(newItem, false);
             bag.slots[emptySlot] = newItem;
             return true;
         }
@@ -289,7 +293,11 @@ namespace HotbarMod
             if (bag == null) return false;
 
             Thing singleItem = item.SplitOff(amount);
-            return StoreItem(pawn, singleItem);
+            if (StoreItem(pawn, singleItem)) return true;
+            // Refused: a split-off part that is no longer spawned is placed back near the pawn.
+            if (singleItem != item && !singleItem.Spawned)
+                GenPlace.TryPlaceThing(singleItem, pawn.Position, pawn.Map, ThingPlaceMode.Near);
+            return false;
         }
 
         public override void ExposeData()

@@ -17,9 +17,11 @@ public class ManagerTests
     public void StoreItem_TakesAMapItemIntoTheFirstFreeSlotAndTheInventory()
     {
         PawnBag bag = BagOf("Fool");
-        Thing steel = SpawnAt(Steel, 20, 12, 12);
+        Thing steel = SpawnAt(Steel, 20, 12, 12), carried = Make(Steel, 5);
+        pawn.inventory.innerContainer.TryAdd(carried, false);
 
         Assert.True(Manager.StoreItem(pawn, steel));
+        Assert.Equal((20, 5), (steel.stackCount, carried.stackCount));   // not merged into the carried stack
 
         Assert.Same(steel, bag.slots[0]);
         Assert.False(steel.Spawned);
@@ -101,20 +103,27 @@ public class ManagerTests
         Assert.True(Manager.StoreItemPartial(pawn, steel, 20));
         Assert.Same(steel, bag.slots[1]);
         Assert.False(steel.Spawned);
+
+        // With no slot free, the refused part is placed back: the map keeps all 20.
+        for (int i = 2; i < bag.maxSlots; i++) bag.slots[i] = Make(Knife);
+        Thing pile = SpawnAt(Steel, 20, 14, 14);
+        Assert.False(Manager.StoreItemPartial(pawn, pile, 10));
+        Assert.Equal(20, Find.CurrentMap.listerThings.AllThings.Where(t => t.def == Steel).Sum(t => t.stackCount));
     }
 
     [Fact]
     public void RetrieveItem_ToInventoryOrUsedOrEquipped()
     {
         PawnBag bag = BagOf("Chariot");
-        Thing steel = Make(Steel, 5), rifle = Make(Rifle), shirt = Make(Shirt), meal = Make(Meal);
+        Thing steel = Make(Steel, 5), rifle = Make(Rifle), shirt = Make(Shirt), meal = Make(Meal), otherSteel = Make(Steel, 7);
         var oldWeapon = (ThingWithComps)Make(Knife);
         pawn.equipment.AddEquipment(oldWeapon);
-        foreach (Thing t in new[] { steel, rifle, shirt, meal }) Manager.StoreItem(pawn, t);
+        foreach (Thing t in new[] { steel, rifle, shirt, meal, otherSteel }) Manager.StoreItem(pawn, t);
 
         Assert.True(Manager.RetrieveItem(pawn, steel));
         Assert.Null(bag.slots[0]);
         Assert.True(pawn.inventory.innerContainer.Contains(steel));
+        Assert.Equal((5, 7), (steel.stackCount, otherSteel.stackCount));   // not merged into the bag's other stack
         Assert.False(Manager.RetrieveItem(pawn, steel));
 
         Assert.True(Manager.RetrieveItem(pawn, rifle, useOrEquip: true));
@@ -128,19 +137,23 @@ public class ManagerTests
         Assert.True(Manager.RetrieveItem(pawn, meal, useOrEquip: true));
         Assert.Same(JobDefOf.Ingest, pawn.jobs.curJob.def);
         Assert.Same(meal, pawn.jobs.curJob.targetA.Thing);
-        Assert.Equal(0, bag.UsedSlots);
+        Assert.True(pawn.inventory.innerContainer.Contains(meal));   // the Ingest job eats it from there
+        Assert.Equal(1, bag.UsedSlots);
     }
 
     [Fact]
     public void MergeItems_FillsTheTargetUpToTheStackLimitAndKeepsQualitiesApart()
     {
         PawnBag bag = BagOf("Hunter");
-        Thing target = Make(Steel, 60), other = Make(Steel, 30);
+        Thing target = Make(Steel, 60), emptied = Make(Steel, 10), other = Make(Steel, 30);
         Manager.StoreItemAt(pawn, target, 0);
-        Manager.StoreItemAt(pawn, other, 1);
+        Manager.StoreItemAt(pawn, emptied, 1);
+        Manager.StoreItemAt(pawn, other, 2);
 
-        Assert.Equal(1, Manager.MergeItems(pawn, target));
-        Assert.Equal(new[] { 75, 15 }, bag.slots.Take(2).Select(t => t.stackCount));
+        Assert.Equal(2, Manager.MergeItems(pawn, target));
+        Assert.Equal(new[] { 75, 25 }, new[] { bag.slots[0].stackCount, bag.slots[2].stackCount });
+        Assert.Null(bag.slots[1]);
+        Assert.False(pawn.inventory.innerContainer.Contains(emptied));   // no 0-count stack left behind
         Assert.Equal(0, Manager.MergeItems(pawn, target));
 
         Thing good = Make(Rifle), normal = Make(Rifle), alsoGood = Make(Rifle);
@@ -165,6 +178,7 @@ public class ManagerTests
         Assert.True(Manager.SplitItem(pawn, steel, 3));
         Assert.Equal(7, steel.stackCount);
         Assert.Equal((Steel, 3, 40), (bag.slots[1].def, bag.slots[1].stackCount, bag.slots[1].HitPoints));
+        Assert.True(pawn.inventory.innerContainer.Contains(bag.slots[1]));
 
         for (int i = 3; i < bag.maxSlots; i++) bag.slots[i] = Make(Knife);
         Assert.False(Manager.SplitItem(pawn, steel, 2));
