@@ -54,6 +54,7 @@ public static class ModStart
         Messages.history.Clear();
         foreach (Window w in Find.WindowStack.windows.ToList()) Find.WindowStack.TryRemove(w, false);
         PlayerPrefs.path = Path.Combine(Path.GetTempPath(), "HotbarModTests", Guid.NewGuid() + ".txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(PlayerPrefs.path));
         Game.StartNewGame();
         Colonist = PawnGenerator.GeneratePawn(true);
         GenSpawn.Spawn(Colonist, new IntVec3(10, 0, 10), Find.CurrentMap);
