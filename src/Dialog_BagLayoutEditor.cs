@@ -83,32 +83,37 @@ namespace HotbarMod
 
             Widgets.Label(new Rect(0, curY, labelW, 28), "PS_XPosition".Translate());
             // The field and the slider share startX, so typing or dragging both change it within
-            // 0.01..1. The same pattern repeats for Y, width and height.
+            // 0.01..1. A drag also rewrites the field's text, which the field would otherwise parse
+            // back into startX. The same pattern repeats for Y, width and height.
             Widgets.TextFieldNumeric<float>(new Rect(labelW + sliderW + 5, curY, valueW, 28), ref startX, ref xBuffer,
                 0.01f, 1f);
-            startX = Widgets.HorizontalSlider(new Rect(labelW, curY, sliderW, 28), startX, 0.01f, 1f, true,
+            float newX = Widgets.HorizontalSlider(new Rect(labelW, curY, sliderW, 28), startX, 0.01f, 1f, true,
                 startX.ToString("F2"));
+            if (newX != startX) { startX = newX; xBuffer = startX.ToString("F2"); }
             curY += 32f;
 
             Widgets.Label(new Rect(0, curY, labelW, 28), "PS_YPosition".Translate());
             Widgets.TextFieldNumeric<float>(new Rect(labelW + sliderW + 5, curY, valueW, 28), ref startY, ref yBuffer,
                 0.01f, 1f);
-            startY = Widgets.HorizontalSlider(new Rect(labelW, curY, sliderW, 28), startY, 0.01f, 1f, true,
+            float newY = Widgets.HorizontalSlider(new Rect(labelW, curY, sliderW, 28), startY, 0.01f, 1f, true,
                 startY.ToString("F2"));
+            if (newY != startY) { startY = newY; yBuffer = startY.ToString("F2"); }
             curY += 32f;
 
             Widgets.Label(new Rect(0, curY, labelW, 28), "PS_Width".Translate());
             Widgets.TextFieldNumeric<float>(new Rect(labelW + sliderW + 5, curY, valueW, 28), ref width, ref wBuffer,
                 0.01f, 1f);
-            width = Widgets.HorizontalSlider(new Rect(labelW, curY, sliderW, 28), width, 0.01f, 1f, true,
+            float newW = Widgets.HorizontalSlider(new Rect(labelW, curY, sliderW, 28), width, 0.01f, 1f, true,
                 width.ToString("F2"));
+            if (newW != width) { width = newW; wBuffer = width.ToString("F2"); }
             curY += 32f;
 
             Widgets.Label(new Rect(0, curY, labelW, 28), "PS_Height".Translate());
             Widgets.TextFieldNumeric<float>(new Rect(labelW + sliderW + 5, curY, valueW, 28), ref height, ref hBuffer,
                 0.01f, 1f);
-            height = Widgets.HorizontalSlider(new Rect(labelW, curY, sliderW, 28), height, 0.01f, 1f, true,
+            float newH = Widgets.HorizontalSlider(new Rect(labelW, curY, sliderW, 28), height, 0.01f, 1f, true,
                 height.ToString("F2"));
+            if (newH != height) { height = newH; hBuffer = height.ToString("F2"); }
             curY += 40f;
 
             // Restores only the four position and size values from the defaults; slot offsets and

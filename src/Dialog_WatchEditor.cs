@@ -88,20 +88,24 @@ namespace HotbarMod
             float sliderWidth = scrollRect.width - 16f - labelWidth - inputWidth - 10f;
 
             Widgets.Label(new Rect(0f, curY, labelWidth, rowHeight - 4f), "PS_XPosition".Translate());
-            // The slider is handled after the text field and its return value is assigned last, so
-            // the slider's result is what the frame keeps; both controls clamp X to 0..1.
+            // The slider is handled after the text field and a moved slider also rewrites the
+            // field's text, so the slider's result is what the frame keeps and the field does not
+            // parse its old text back; both controls clamp X to 0..1.
             Widgets.TextFieldNumeric(new Rect(labelWidth + sliderWidth + 5f, curY, inputWidth, rowHeight - 4f), ref watchX, ref xBuffer, 0f, 1f);
-            watchX = Widgets.HorizontalSlider(new Rect(labelWidth, curY, sliderWidth, rowHeight - 4f), watchX, 0f, 1f, true, label: watchX.ToString("F2"));
+            float newX = Widgets.HorizontalSlider(new Rect(labelWidth, curY, sliderWidth, rowHeight - 4f), watchX, 0f, 1f, true, label: watchX.ToString("F2"));
+            if (newX != watchX) { watchX = newX; xBuffer = watchX.ToString("F2"); }
             curY += rowHeight;
 
             Widgets.Label(new Rect(0f, curY, labelWidth, rowHeight - 4f), "PS_YPosition".Translate());
             Widgets.TextFieldNumeric(new Rect(labelWidth + sliderWidth + 5f, curY, inputWidth, rowHeight - 4f), ref watchY, ref yBuffer, 0f, 1f);
-            watchY = Widgets.HorizontalSlider(new Rect(labelWidth, curY, sliderWidth, rowHeight - 4f), watchY, 0f, 1f, true, label: watchY.ToString("F2"));
+            float newY = Widgets.HorizontalSlider(new Rect(labelWidth, curY, sliderWidth, rowHeight - 4f), watchY, 0f, 1f, true, label: watchY.ToString("F2"));
+            if (newY != watchY) { watchY = newY; yBuffer = watchY.ToString("F2"); }
             curY += rowHeight;
 
             Widgets.Label(new Rect(0f, curY, labelWidth, rowHeight - 4f), "PS_Size".Translate());
             Widgets.TextFieldNumeric(new Rect(labelWidth + sliderWidth + 5f, curY, inputWidth, rowHeight - 4f), ref watchSize, ref sizeBuffer, 0.05f, 0.4f);
-            watchSize = Widgets.HorizontalSlider(new Rect(labelWidth, curY, sliderWidth, rowHeight - 4f), watchSize, 0.05f, 0.4f, true, label: watchSize.ToString("F2"));
+            float newSize = Widgets.HorizontalSlider(new Rect(labelWidth, curY, sliderWidth, rowHeight - 4f), watchSize, 0.05f, 0.4f, true, label: watchSize.ToString("F2"));
+            if (newSize != watchSize) { watchSize = newSize; sizeBuffer = watchSize.ToString("F2"); }
             curY += rowHeight;
 
             // Opacity only applies to the analogue watch, so its row is hidden in digital mode and
@@ -110,7 +114,8 @@ namespace HotbarMod
             {
                 Widgets.Label(new Rect(0f, curY, labelWidth, rowHeight - 4f), "PS_Opacity".Translate());
                 Widgets.TextFieldNumeric(new Rect(labelWidth + sliderWidth + 5f, curY, inputWidth, rowHeight - 4f), ref watchAlpha, ref alphaBuffer, 0.2f, 1f);
-                watchAlpha = Widgets.HorizontalSlider(new Rect(labelWidth, curY, sliderWidth, rowHeight - 4f), watchAlpha, 0.2f, 1f, true, label: watchAlpha.ToString("F2"));
+                float newAlpha = Widgets.HorizontalSlider(new Rect(labelWidth, curY, sliderWidth, rowHeight - 4f), watchAlpha, 0.2f, 1f, true, label: watchAlpha.ToString("F2"));
+                if (newAlpha != watchAlpha) { watchAlpha = newAlpha; alphaBuffer = watchAlpha.ToString("F2"); }
                 curY += rowHeight;
             }
 

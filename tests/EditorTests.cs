@@ -12,7 +12,7 @@ public class EditorTests
     private static BagLayout Saved => BagLayoutDef.GetLayout("Fool", BagArtStyle.Simple);
 
     // The layout editor opens at (750, 300); its rows start at (760, 345).
-    private static readonly Vector2 LayoutX = new Vector2(1109f, 359f), LayoutYSliderMiddle = new Vector2(957f, 391f), LayoutReset = new Vector2(810f, 496f),
+    private static readonly Vector2 LayoutX = new Vector2(1109f, 359f), LayoutYSliderThreeQuarters = new Vector2(1015.5f, 391f), LayoutReset = new Vector2(810f, 496f),
         OffsetXAt25 = new Vector2(1015.5f, 609f), ResetCell = new Vector2(820f, 682f), LayoutCloseX = new Vector2(1157f, 313f);
     // The watch editor opens at (750, 370); its rows start at (760, 415).
     private static readonly Vector2 WatchX = new Vector2(1109f, 429f), WatchYSliderMiddle = new Vector2(957f, 461f), WatchCloseX = new Vector2(1157f, 383f);
@@ -24,14 +24,14 @@ public class EditorTests
     {
         Click(Tool(2));
         Type(LayoutX, "\b\b5");                  // 0.31 -> 0.5
-        Press(LayoutYSliderMiddle);              // 0.27 -> 0.505
-        Assert.True(Drew("BoxSolid (204.8, 206.848"));  // the grid now starts half way across and down the 409.6 px window
+        Press(LayoutYSliderThreeQuarters);       // 0.27 -> 0.7525, kept as the field shows it: 0.75
+        Assert.True(Drew("BoxSolid (204.8, 307.2"));  // the grid now starts half way across and 3/4 down the 409.6 px window
         Click(OffsetXAt25);
         Click(LayoutCloseX);
 
         Assert.Null(Find.WindowStack.WindowOfType<Dialog_BagLayoutEditor>());
         Assert.Contains("BagLayout_Fool_Simple_StartX\tf\t0.5", File.ReadAllLines(PlayerPrefs.path));
-        Assert.Equal((0.5f, 0.505f, 25f), (Saved.StartX, Saved.StartY, Saved.slotOffsets[0].x));
+        Assert.Equal((0.5f, 0.75f, 25f), (Saved.StartX, Saved.StartY, Saved.slotOffsets[0].x));
 
         BagLayoutDef.ResetSlotOffsets("Fool", BagArtStyle.Simple);
         Assert.Equal((0.5f, 0f), (Saved.StartX, Saved.slotOffsets[0].x));

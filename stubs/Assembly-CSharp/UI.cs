@@ -235,13 +235,11 @@ namespace Verse
             Event.current.mousePosition = Event.current.mousePosition + scrollShifts.Pop();
         }
 
-        /// <summary>A keypress while the mouse is over the field appends its character (backspace removes one); the buffer then sets the value.</summary>
+        /// <summary>A keypress while the mouse is over the field appends its character (backspace removes one); the buffer then sets the value on every event, as a field that is not being typed into does in the game.</summary>
         public static void TextFieldNumeric<T>(Rect rect, ref T val, ref string buffer, float min, float max) where T : struct
         {
             if (buffer == null) buffer = Convert.ToString(val, CultureInfo.InvariantCulture);
-            string typed = TextField(rect, buffer);
-            if (typed == buffer) return;
-            buffer = typed;
+            buffer = TextField(rect, buffer);
             if (float.TryParse(buffer, NumberStyles.Float, CultureInfo.InvariantCulture, out float f))
                 val = (T)Convert.ChangeType(Mathf.Clamp(f, min, max), typeof(T), CultureInfo.InvariantCulture);
         }
