@@ -348,9 +348,9 @@ namespace HotbarMod
             // goes blank instead of showing their bag.
             if (selectedPawn != null && !selectedPawn.IsColonistPlayerControlled) selectedPawn = null;
 
-            // On a selection change, the outgoing pawn's minimized flag is saved first. Scroll
-            // position, click record and drag state are then reset so they cannot refer to the
-            // previous bag.
+            // On a selection change, the outgoing pawn's minimized flag is saved first and a
+            // dragged item goes back as on a cancel. Scroll position, click record and drag state
+            // are then reset so they cannot refer to the previous bag.
             if (this.currentPawn != selectedPawn)
             {
                 // 保存当前选中角色的最小化状态
@@ -359,6 +359,7 @@ namespace HotbarMod
                     this.storageManager.SetBagMinimized(this.currentPawn, this.minimized);
                 }
 
+                this.CancelDrag();
                 this.currentPawn = selectedPawn;
                 this.scrollIndex = 0;
                 this.lastClickedItem = null;
