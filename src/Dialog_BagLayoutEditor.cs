@@ -6,6 +6,7 @@
  * Closing the window saves the layout to PlayerPrefs under the bag type and art style it was
  * opened with.
  */
+using System.Collections.Generic;
 using RimWorld;
 using UnityEngine;
 using Verse;
@@ -145,7 +146,7 @@ namespace HotbarMod
             // The list is padded so that every index from 0 to totalSlots - 1 can be read below.
             int totalSlots = layout.Columns * layout.Rows;
             if (layout.slotOffsets == null)
-                layout.slotOffsets = new System.Collections.Generic.List<Vector2>();
+                layout.slotOffsets = new List<Vector2>();
             while (layout.slotOffsets.Count < totalSlots)
                 layout.slotOffsets.Add(Vector2.zero);
 

@@ -22,7 +22,7 @@ namespace HotbarMod
         /// Sums mass times stack count over filled slots, so a stack of 20 weighing 0.5 each adds
         /// 10.
         /// </summary>
-        public float CurrentMass => slots?.Sum(t => t == null ? 0f : t.GetStatValue(RimWorld.StatDefOf.Mass) * (float)t.stackCount) ?? 0f;
+        public float CurrentMass => slots?.Sum(t => t == null ? 0f : t.GetStatValue(StatDefOf.Mass) * t.stackCount) ?? 0f;
         public int UsedSlots => slots?.Count(t => t != null) ?? 0;
 
         public PawnBag() { } // Needed for Scribe

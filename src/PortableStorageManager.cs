@@ -7,6 +7,7 @@
  * methods need no setup per pawn. The art style is kept in Unity player preferences, not in the
  * save.
  */
+using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -22,8 +23,8 @@ namespace HotbarMod
         /// <summary>
         /// Keyed by Pawn.ThingID; GetBag adds entries and this class never removes them.
         /// </summary>
-        public System.Collections.Generic.Dictionary<string, PawnBag> bags
-            = new System.Collections.Generic.Dictionary<string, PawnBag>();
+        public Dictionary<string, PawnBag> bags
+            = new Dictionary<string, PawnBag>();
 
         /// <summary>
         /// Field initializers run before this body, so a new world starts at scale 0.8, while a
@@ -34,16 +35,16 @@ namespace HotbarMod
             scale = 0.8f;
         }
 
-        public UnityEngine.Vector2 windowPosition = new UnityEngine.Vector2(-1f, -1f);
+        public Vector2 windowPosition = new Vector2(-1f, -1f);
         public bool isVertical = false;
         public float scale = 1f;
-        public UnityEngine.Vector2 minimizedPosition = new UnityEngine.Vector2(-1f, -1f);
+        public Vector2 minimizedPosition = new Vector2(-1f, -1f);
         /// <summary>
         /// Collapsed flag per pawn ThingID; it can be null after loading, which is why both
         /// accessors check it.
         /// </summary>
-        private System.Collections.Generic.Dictionary<string, bool> minimizedStates
-            = new System.Collections.Generic.Dictionary<string, bool>();
+        private Dictionary<string, bool> minimizedStates
+            = new Dictionary<string, bool>();
 
         public const float MinScale = 0.6f;
         public const float MaxScale = 1.5f;
@@ -58,7 +59,7 @@ namespace HotbarMod
             return bags[id];
         }
 
-        public void SetBagMinimized(Pawn pawn, bool minimized) { if (pawn == null) return; if (minimizedStates == null) minimizedStates = new System.Collections.Generic.Dictionary<string, bool>(); minimizedStates[pawn.ThingID] = minimized; }
+        public void SetBagMinimized(Pawn pawn, bool minimized) { if (pawn == null) return; if (minimizedStates == null) minimizedStates = new Dictionary<string, bool>(); minimizedStates[pawn.ThingID] = minimized; }
         public bool GetBagMinimized(Pawn pawn) { if (pawn == null) return false; if (minimizedStates == null) return false; return minimizedStates.TryGetValue(pawn.ThingID, false); }
 
         public void SetBagType(Pawn pawn, string bagType)
@@ -116,7 +117,7 @@ namespace HotbarMod
             if (bag.slots[slotIndex] != null) return false;
             // The mass check counts the whole stack: with 45 stored under a limit of 50, ten items
             // of mass 1 give 55 and are refused.
-            float itemMass = item.GetStatValue(StatDefOf.Mass) * (float)item.stackCount;
+            float itemMass = item.GetStatValue(StatDefOf.Mass) * item.stackCount;
             float totalMass = bag.CurrentMass + itemMass;
             if (totalMass > bag.maxCapacity) return false;
             // The item leaves the map or its current holder before the inventory add, so it is not
@@ -219,7 +220,7 @@ namespace HotbarMod
                 int spaceAvailable = maxStack - targetCurrentStack;
                 if (spaceAvailable <= 0) break;
 
-                int amountToAdd = UnityEngine.Mathf.Min(spaceAvailable, slotItemStack);
+                int amountToAdd = Mathf.Min(spaceAvailable, slotItemStack);
                 bag.slots[targetSlotIndex].stackCount += amountToAdd;
                 slotItem.stackCount -= amountToAdd;
                 mergeCount++;
@@ -335,8 +336,8 @@ namespace HotbarMod
             // Dictionaries missing from the save are replaced with empty ones.
             if (Scribe.mode == LoadSaveMode.LoadingVars)
             {
-                if (bags == null) bags = new System.Collections.Generic.Dictionary<string, PawnBag>();
-                if (minimizedStates == null) minimizedStates = new System.Collections.Generic.Dictionary<string, bool>();
+                if (bags == null) bags = new Dictionary<string, PawnBag>();
+                if (minimizedStates == null) minimizedStates = new Dictionary<string, bool>();
 
                 foreach (var kvp in bags)
                 {
@@ -355,8 +356,8 @@ namespace HotbarMod
                 }
             }
 
-            Scribe_Values.Look(ref windowPosition, "windowPosition", new UnityEngine.Vector2(-1f, -1f));
-            Scribe_Values.Look(ref minimizedPosition, "minimizedPosition", new UnityEngine.Vector2(-1f, -1f));
+            Scribe_Values.Look(ref windowPosition, "windowPosition", new Vector2(-1f, -1f));
+            Scribe_Values.Look(ref minimizedPosition, "minimizedPosition", new Vector2(-1f, -1f));
             Scribe_Values.Look(ref isVertical, "isVertical", false);
             Scribe_Values.Look(ref scale, "scale", 1f);
             Scribe_Collections.Look(ref minimizedStates, "minimizedStates", LookMode.Value, LookMode.Value);

@@ -1606,7 +1606,7 @@ namespace HotbarMod
         {
             if (t is ThingWithComps twc && twc.def.useHitPoints)
             {
-                return (float)twc.HitPoints / (float)twc.MaxHitPoints;
+                return (float)twc.HitPoints / twc.MaxHitPoints;
             }
             return 1f;
         }
