@@ -373,8 +373,7 @@ namespace HotbarMod
                 this.currentBagTexture = null;
                 if (selectedPawn != null && this.storageManager != null)
                 {
-                    bool nextMin = this.storageManager.GetBagMinimized(selectedPawn);
-                    this.minimized = nextMin;
+                    this.minimized = this.storageManager.GetBagMinimized(selectedPawn);
                     // Minimize and Restore also write the flag back to the manager and play their
                     // sound.
                     if (this.minimized) Minimize(); else Restore();
@@ -855,13 +854,13 @@ namespace HotbarMod
                 float px = inRect.width - Margin - 128f;
 
                 // 1. 风格切换
-                Rect rectReal = new Rect(px, py, ToolBtnSize, ToolBtnSize);
+                Rect rectArtStyle = new Rect(px, py, ToolBtnSize, ToolBtnSize);
                 // The panel starts 128 px left of the right margin, exactly the width of the six
                 // tool buttons. This first button toggles between the Simple and Realistic art
                 // styles.
                 bool isSimple = artStyle == BagArtStyle.Simple;
                 if (iconArtStyle != null) {
-                    if (Widgets.ButtonImage(rectReal, iconArtStyle, true))
+                    if (Widgets.ButtonImage(rectArtStyle, iconArtStyle, true))
                     {
                         // Saves the new style in the manager and clears the texture so the styled
                         // picture loads on the next event. It then fetches the same bag type's
@@ -876,7 +875,7 @@ namespace HotbarMod
                 } else {
                     // When the style icon is missing, the button shows minus in the Simple style
                     // and plus in the Realistic style.
-                    if (Widgets.ButtonImage(rectReal, isSimple ? TexButton.Minus : TexButton.Plus, true))
+                    if (Widgets.ButtonImage(rectArtStyle, isSimple ? TexButton.Minus : TexButton.Plus, true))
                     {
                         BagArtStyle next = isSimple ? BagArtStyle.Realistic : BagArtStyle.Simple;
                         storageManager.SetArtStyle(next);
@@ -886,7 +885,7 @@ namespace HotbarMod
                         RecalculateSize();
                     }
                 }
-                TooltipHandler.TipRegion(rectReal, isSimple ? "PS_CurrentSimplified".Translate() : "PS_CurrentRealistic".Translate());
+                TooltipHandler.TipRegion(rectArtStyle, isSimple ? "PS_CurrentSimplified".Translate() : "PS_CurrentRealistic".Translate());
                 
                 px += ToolBtnSize + ToolBtnSpacing;
 
@@ -935,7 +934,7 @@ namespace HotbarMod
                     // Each press lowers the scale by 0.1 within 0.6 to 1.5, so 0.65 becomes 0.6
                     // after clamping. The stored scale then drives the window and slot sizes
                     // through RecalculateSize.
-                    storageManager.scale = Mathf.Clamp(storageManager.scale - 0.1f, 0.6f, 1.5f);
+                    storageManager.scale = Mathf.Clamp(storageManager.scale - 0.1f, PortableStorageManager.MinScale, PortableStorageManager.MaxScale);
                     RecalculateSize();
                 }
                 TooltipHandler.TipRegion(new Rect(px, py, ToolBtnSize, ToolBtnSize), "PS_ZoomOut".Translate());
@@ -945,7 +944,7 @@ namespace HotbarMod
                 if (Widgets.ButtonImage(new Rect(px, py, ToolBtnSize, ToolBtnSize), TexButton.Plus, true))
                 {
                     // Raises the scale by 0.1 up to the 1.5 ceiling, so 1.45 becomes 1.5.
-                    storageManager.scale = Mathf.Clamp(storageManager.scale + 0.1f, 0.6f, 1.5f);
+                    storageManager.scale = Mathf.Clamp(storageManager.scale + 0.1f, PortableStorageManager.MinScale, PortableStorageManager.MaxScale);
                     RecalculateSize();
                 }
                 TooltipHandler.TipRegion(new Rect(px, py, ToolBtnSize, ToolBtnSize), "PS_ZoomIn".Translate());
